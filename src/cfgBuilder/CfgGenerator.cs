@@ -272,7 +272,10 @@ namespace genCfg
                rslt = false;
                break;
             }
-            subTreeReader.Close();
+            if (subTreeReader != aXmlReader)
+            {
+               subTreeReader.Close();
+            }
             translationData[tmpTransMap.Id] = tmpTransMap;
 
             if (aXmlReader.NodeType == XmlNodeType.EndElement && aXmlReader.Name == "translationMaps")

@@ -42,9 +42,9 @@ namespace genCfg
         {
             bool b_result = true;
             userDirectory = aUserDirectory;
-            if (!userDirectory.EndsWith("\\"))
+            if (!userDirectory.EndsWith(Path.DirectorySeparatorChar))
             {
-                userDirectory += "\\";
+                userDirectory += Path.DirectorySeparatorChar;
             }
             outputFileName = aOutputFileName;
             fieldSeperator = aFieldSeperator;

@@ -70,9 +70,9 @@ namespace genCfg
             bool b_result = false;
 
             userDirectory = aUserDirectory;
-            if (!userDirectory.EndsWith("\\"))
+            if (!userDirectory.EndsWith(Path.DirectorySeparatorChar))
             {
-                userDirectory += "\\";
+                userDirectory += Path.DirectorySeparatorChar;
             }
             dataFileNames = aFileNames;
             sqlStatement = aSqlStatement;
