@@ -48,7 +48,7 @@ namespace System.Data.OleDb
             connection = aConnection;
         }
 
-        public int Fill(DataTable aDataTable)
+        public void Fill(DataTable aDataTable)
         {
             // load the text files named in the statement
             foreach (string filePath in Directory.GetFiles(connection.dataSource))
@@ -59,14 +59,12 @@ namespace System.Data.OleDb
                 }
             }
 
-            int i_rowCount = aDataTable.Rows.Count;
             using (SqliteCommand command = new SqliteCommand(sqlStatement, connection.sqliteConnection))
             using (SqliteDataReader reader = command.ExecuteReader())
             {
                 // the rows are loaded as Unchanged
                 aDataTable.Load(reader);
             }
-            return aDataTable.Rows.Count - i_rowCount;
         }
 
         public void Dispose()
@@ -76,9 +74,9 @@ namespace System.Data.OleDb
         private void loadTextFile(string aFilePath)
         {
             using (TextFieldParser parser = new TextFieldParser(aFilePath))
+            using (SqliteCommand command = connection.sqliteConnection.CreateCommand())
             {
                 parser.SetDelimiters(",");
-                parser.HasFieldsEnclosedInQuotes = true;
 
                 // HDR=YES: the header row gives the column names
                 string[] columnNames = parser.ReadFields();
@@ -91,7 +89,6 @@ namespace System.Data.OleDb
                 }
                 string s_tableName = quoteName(Path.GetFileName(aFilePath));
 
-                SqliteCommand command = connection.sqliteConnection.CreateCommand();
                 command.CommandText = "CREATE TABLE " + s_tableName + " (" + String.Join(", ", columnDefs) + ")";
                 command.ExecuteNonQuery();
 
