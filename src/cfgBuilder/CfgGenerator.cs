@@ -246,7 +246,11 @@ namespace genCfg
                tmpTransMap.DataFileName = System.IO.Path.Combine(userDirectory, tmpTransMap.DataFileName);
                if (System.IO.File.Exists(tmpTransMap.DataFileName))
                {
-                  subTreeReader = initXMLReader(tmpTransMap.DataFileName, "translationMap", tmpTransMap.Id);
+                  subTreeReader = initXMLReader(System.IO.Path.GetFullPath(tmpTransMap.DataFileName), "translationMap", tmpTransMap.Id);
+                  if (subTreeReader == null)
+                  {
+                     rslt = false;
+                  }
                }
                else
                {
@@ -365,7 +369,8 @@ namespace genCfg
             sqlStmt = Regex.Replace(sqlStmt, "[\n\r\t]+", " ").Trim();
          }
 
-         if (aXmlReader.ReadToFollowing("filters"))
+         // reading the statement's content may already place the reader on the 'filters' element
+         if ((aXmlReader.NodeType == XmlNodeType.Element && aXmlReader.Name == "filters") || aXmlReader.ReadToFollowing("filters"))
          {
             srcData.FilteredEntriesFileName = aXmlReader.GetAttribute("outputFileName");
             srcData.FilteredEntriesOutputColIndex = Int32.Parse(aXmlReader.GetAttribute("outputColumnIndex"));
@@ -813,7 +818,7 @@ namespace genCfg
                   string[] rangeValues = tmpException.Value.Split(',');
                   int startCharIdx = Int32.Parse(rangeValues[0]);
                   int endCharIdx = Int32.Parse(rangeValues[1]);
-                  tmpResult = aOldValue.Substring(startCharIdx, endCharIdx);
+                  tmpResult = aOldValue.Substring(startCharIdx, endCharIdx - startCharIdx);
                   break;
 
                case "_DATA_SET_CONTAINS_":
@@ -886,7 +891,7 @@ namespace genCfg
                {
                   operand = aRowData[operandIdx].ToString();
                }
-               regExStr = regExStr.Replace(indexItem.Value, operand);
+               regExStr = Regex.Replace(regExStr, indexItem.Value + @"(?!\d)", itMatch => Regex.Escape(operand));
             }
 
             foreach (Match tokenItem in Regex.Matches(aRgxStr, @"_[\w_]+_"))

@@ -84,8 +84,8 @@ namespace genCfg
         {
             bool b_result = true;
 
-            // continue reading the entries of the translation map
-            while (aXmlReader.Read())
+            // continue reading the entries of the translation map (reading an entry's content may already place the reader on the next entry)
+            while ((aXmlReader.NodeType == XmlNodeType.Element && aXmlReader.Name != "translationMap") || aXmlReader.Read())
             {
                 // check for the begging of an element 
                 if (aXmlReader.NodeType == XmlNodeType.Element)

@@ -75,13 +75,17 @@ namespace genCfg.Tests
         [Fact]
         public void ExampleRun_WritesConfigFilesAndReports()
         {
-            var rslt = runExample();
+            // a relative user directory; the map file writes its entries one after another
+            string oldDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetDirectoryName(userDirectory);
+            var rslt = run("lis", cfgFilePath, Path.GetFileName(userDirectory));
+            Environment.CurrentDirectory = oldDirectory;
 
             Assert.Equal(0, rslt.exitCode);
             Assert.Contains("SUCCESS creating config ID 'lis' file(s) 'lisTests.cfg, descriptions.cfg'", rslt.output);
             // the inline map 'instruments' comes before the map file 'specimens': both translate
             Assert.Equal(new[] { "Code;TestName;Instrument;Specimen;Site",
-                "1001;GLU;ADVIA;Serum;MAIN", "1003;K;ADVIA;Plasma;MAIN", "1003;K;MANUAL;Plasma;MAIN", "1005;UA;ADVIA;Urine;MAIN" },
+                "1001;GLU;ADVIA;Serum;MAIN", "1003;K+;ADVIA;Plasma;MAIN", "1003;K+;MANUAL;Plasma;MAIN", "1005;UA;ADVIA;Urine;MAIN" },
                 readLines("lisTests.cfg"));
             Assert.Equal(new[] { "Code\tDescription",
                 "1001\tGlucose, serum", "1003\tPotassium", "1003\tPotassium", "1004\tC-reactive protein", "1005\tNo description" },
@@ -113,7 +117,7 @@ namespace genCfg.Tests
             Assert.Equal(0, rslt.exitCode);
             // both GLU rows dropped, the first NA kept, K on the ignored MANUAL instrument kept
             Assert.Equal(new[] { "Code;TestName;Instrument;Specimen;Site",
-                "1002;NA;ADVIA;Serum;MAIN", "1003;K;ADVIA;Plasma;MAIN", "1003;K;MANUAL;Plasma;MAIN", "1005;UA;ADVIA;Urine;MAIN" },
+                "1002;NA;ADVIA;Serum;MAIN", "1003;K+;ADVIA;Plasma;MAIN", "1003;K+;MANUAL;Plasma;MAIN", "1005;UA;ADVIA;Urine;MAIN" },
                 readLines("lisTests.cfg"));
             string[] filtered = readLines("filteredEntries.txt");
             Assert.StartsWith("1 entries have been filtered", filtered[0]);
@@ -127,12 +131,14 @@ namespace genCfg.Tests
                 "<configs><config id=\"exceptions\">"
                 + "<sourceData allowNoParsedData=\"false\"><srcFiles><srcFile id=\"tests.csv\"/></srcFiles>"
                 + "<sqlStatement>SELECT TestName, Instrument, Code, Specimen, Description FROM [tests.csv] ORDER BY Code, Instrument</sqlStatement>"
+                + "<filters outputFileName=\"filtered.txt\" outputColumnIndex=\"0\"><basicDuplicates id=\"duplicates\" preserveInitialEntry=\"true\" exportFilteredEntry=\"true\">"
+                + "<columnCompare index=\"0\"/><columnCompare index=\"1\"/></basicDuplicates></filters>"
                 + "</sourceData><destData><cfgFile id=\"exceptions\" fileName=\"exceptions.cfg\" fieldSeperator=\"_SEMICOLON_\"><fields>"
                 + "<field id=\"Name\" srcDataColumnIdx=\"0\" translationId=\"_NULL_\"><exceptions>"
                 + "<exception id=\"written\" operator=\"_DATA_SET_CONTAINS_\" value=\"/^@0_SEMICOLON_/\" result=\"_SKIP_ENTRY_\"/>"
                 + "</exceptions></field>"
                 + "<field id=\"Code\" srcDataColumnIdx=\"2\" translationId=\"_NULL_\"><exceptions>"
-                + "<exception id=\"short\" operator=\"_SUBSTRING_\" value=\"2,2\" result=\"_NULL_\"/>"
+                + "<exception id=\"short\" operator=\"_SUBSTRING_\" value=\"2,4\" result=\"_NULL_\"/>"
                 + "</exceptions></field>"
                 + "<field id=\"Instrument\" srcDataColumnIdx=\"1\" translationId=\"_NULL_\"><exceptions>"
                 + "<exception id=\"noDimension\" operator=\"_EQUALS_\" value=\"Dimension\" result=\"_SKIP_ENTRY_\"/>"
@@ -147,8 +153,9 @@ namespace genCfg.Tests
 
             Assert.Equal(0, rslt.exitCode);
             Assert.Equal(new[] { "Name;Code;Instrument;Description",
-                "GLU;01;ADVIA 1800;Glucose, serum", "NA;02;ADVIA 1800;Sodium", "K;03;OTHER;Potassium", "UA;05;ADVIA 1800;UA" },
+                "GLU;01;ADVIA 1800;Glucose, serum", "NA;02;ADVIA 1800;Sodium", "K+;03;OTHER;Potassium", "UA;05;ADVIA 1800;UA" },
                 readLines("exceptions.cfg"));
+            Assert.Equal(new[] { "", "GLU" }, readLines("filtered.txt")[3..]);
         }
 
         [Fact]
@@ -200,6 +207,7 @@ namespace genCfg.Tests
             {
                 new[] { "<srcFile id=\"tests.csv\"/>", "<srcFile id=\"missing.csv\"/>", "File 'missing.csv' does not exist in directory" },
                 new[] { "translationId=\"specimens\"", "translationId=\"units\"", "Translation ID 'units' is not defined in the 'lisTests' configuration" },
+                new[] { "id=\"specimens\" dataFileName", "id=\"samples\" dataFileName", "Element name 'translationMap' id 'samples' does not exist in file '" },
                 new[] { "basicDuplicates", "fuzzyDuplicates", "Unsupported filter 'fuzzyDuplicates' defined in config file 'lis'" },
                 new[] { "_SEMICOLON_", "_PIPE_", "Invalid field seperator '_PIPE_' parsed" },
             };
