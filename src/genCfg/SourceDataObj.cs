@@ -121,9 +121,9 @@ namespace genCfg
 
                         // now filter the data
                         DataTable tempData;
-                        foreach (string fileter_id in filterDefData.Keys)
+                        foreach (string filter_id in filterDefData.Keys)
                         {
-                            tempData = filterDefData[fileter_id].Apply(parsedData);
+                            tempData = filterDefData[filter_id].Apply(parsedData);
                             if (tempData.Rows.Count > 0)
                             {
                                 filteredData.Merge(tempData);
