@@ -239,7 +239,7 @@ namespace genCfg
 
             tmpTransMap.DataFileName = aXmlReader.GetAttribute("dataFileName");
             tmpTransMap.UndefinedFileName = aXmlReader.GetAttribute("undefinedFileName");
-            tmpTransMap.AllowUndefined = (aXmlReader.GetAttribute("allowUndefined").ToLower() == "true") ? true : false;
+            tmpTransMap.AllowUndefined = aXmlReader.GetAttribute("allowUndefined").ToLower() == "true";
 
             if (tmpTransMap.DataFileName != "_NULL_")
             {

@@ -99,7 +99,7 @@ namespace genCfg
             catch (Exception ex)
             {
                 b_result = false;
-                lastError = lastError = ex.GetType() + " exception caught in DestData.Flush().  Msg: '" + ex.Message;
+                lastError = ex.GetType() + " exception caught in DestData.Flush().  Msg: '" + ex.Message;
             }
 
             return b_result;
